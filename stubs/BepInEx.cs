@@ -20,25 +20,21 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) => this.ProcessName = ProcessName;
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName) { }
     }
 
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -67,8 +63,7 @@ namespace BepInEx.Bootstrap
         {
             var info = new PluginInfo { Metadata = type.GetCustomAttribute<BepInPlugin>() };
             PluginInfos[info.Metadata.GUID] = info;
-            info.Instance = (BaseUnityPlugin)new GameObject(info.Metadata.Name).AddComponent(type);
-            return info.Instance;
+            return (BaseUnityPlugin)new GameObject(info.Metadata.Name).AddComponent(type);
         }
     }
 }

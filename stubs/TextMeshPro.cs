@@ -16,7 +16,6 @@ namespace TMPro
 
     public struct TMP_CharacterInfo
     {
-        public char character;
         public float baseLine;
     }
 
@@ -50,7 +49,7 @@ namespace TMPro
             info.characterInfo = new TMP_CharacterInfo[lines.Sum(l => l.Length)];
             for (var line = 0; line < lines.Length; line++)
                 foreach (var c in lines[line])
-                    info.characterInfo[info.characterCount++] = new TMP_CharacterInfo { character = c, baseLine = -line * fontSize };
+                    info.characterInfo[info.characterCount++] = new TMP_CharacterInfo { baseLine = -line * fontSize };
             textInfo = info;
         }
     }

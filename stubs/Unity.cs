@@ -13,8 +13,7 @@ namespace UnityEngine
     public class Object
     {
         internal bool destroyed;
-        private string objectName;
-        public virtual string name { get => objectName; set => objectName = value; }
+        public virtual string name { get; set; }
         public HideFlags hideFlags { get; set; }
 
         // As in Unity, a destroyed object counts as false.
