@@ -1,7 +1,6 @@
 // One test a job, through the plug-in as BepInEx and the game join it, then the branches the jobs
 // rest on: the ShowType filter, the list's fit and the kinds of time that RespawnTimes answers.
 using System.Linq;
-using System.Text.RegularExpressions;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
