@@ -267,10 +267,10 @@ namespace EnemyTimer
             if (info == null || info.characterCount == 0)
                 return false;
             // The glyph positions are relative to the text's own place.
-            var base_ = namesText.transform.localPosition.y;
+            var textY = namesText.transform.localPosition.y;
             // First and last character baselines, which are those of the first and last line.
-            first = base_ + info.characterInfo[0].baseLine;
-            last = base_ + info.characterInfo[info.characterCount - 1].baseLine;
+            first = textY + info.characterInfo[0].baseLine;
+            last = textY + info.characterInfo[info.characterCount - 1].baseLine;
             return true;
         }
 
